@@ -16,7 +16,6 @@ namespace CyraTia
                 using (FolderBrowserDialog dialog = new FolderBrowserDialog())
                 {
                     dialog.SelectedPath = startFolder;
-                    dialog.ShowNewFolderButton = true;
                     return dialog.ShowDialog(owner) == DialogResult.OK ? dialog.SelectedPath : null;
                 }
             }
