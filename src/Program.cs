@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace CyraTia
 {
@@ -39,7 +37,7 @@ namespace CyraTia
         public static Release Parse(string yml)
         {
             var r = new Release();
-            bool versionSection = false, entrySeen = false;
+            bool filesSection = false, pastFirstEntry = false;
             var text = yml.Replace("\r", "");
             foreach (var raw in text.Split('\n'))
             {
@@ -48,12 +46,12 @@ namespace CyraTia
                 var line = raw.Trim();
                 // Every unindented line resets this, so indented keys count only while under
                 // "files:".
-                if (!indented) versionSection = line.StartsWith("files:");
+                if (!indented) filesSection = line.StartsWith("files:");
                 if (line.StartsWith("- "))
                 {
                     // A list item after the first file has set FileName marks later entries, so
                     // only the first entry's keys are read.
-                    if (r.FileName != null) entrySeen = true;   // only first file entry
+                    if (r.FileName != null) pastFirstEntry = true;   // only first file entry
                     line = line.Substring(2).Trim();
                 }
                 int colon = line.IndexOf(':');
@@ -67,7 +65,7 @@ namespace CyraTia
                     else if (key == "path" && r.FileName == null) r.FileName = val;
                     else if (key == "sha512" && r.Sha512 == null) r.Sha512 = val;
                 }
-                else if (versionSection && !entrySeen)
+                else if (filesSection && !pastFirstEntry)
                 {
                     // Entry values overwrite unconditionally, unlike the top-level path and
                     // sha512, which fill only empty fields.
