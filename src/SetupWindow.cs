@@ -156,8 +156,7 @@ namespace CyraTia
             {
                 // Any failure is swallowed and release stays null. Install then probes again
                 // before downloading, so a network error surfaces there.
-                Release r = await Task.Run(() => FetchRelease());
-                release = r;
+                release = await Task.Run(() => FetchRelease());
                 UpdateLabels();
             }
             catch { }
@@ -203,10 +202,7 @@ namespace CyraTia
                 ShowPanel(progress);
 
                 if (release == null)
-                {
-                    Release probed = await Task.Run(() => FetchRelease(), token);
-                    release = probed;
-                }
+                    release = await Task.Run(() => FetchRelease(), token);
                 UpdateLabels();
                 // Reads the release only once here. If the background fetch or the probe above
                 // both failed, FetchRelease threw and this line is not reached.
