@@ -316,10 +316,11 @@ namespace CyraTia
             if (chosen == null) return;
             // Whatever the user chose, the install always lands in a TelvaTor subfolder of it:
             // picking "Programs" must not dump files into the middle of that folder.
-            chosen = chosen.TrimEnd('\\');
+            if (Path.GetPathRoot(chosen) != chosen) chosen = chosen.TrimEnd('\\');
             // For example, picking C:\Apps gives C:\Apps\TelvaTor, while picking C:\Apps\TelvaTor
             // is kept as is. The trailing backslash is trimmed first, because GetFileName of
-            // "C:\Apps\" is empty.
+            // "C:\Apps\" is empty; a drive root such as C:\ keeps it, as "C:" would make
+            // C:TelvaTor, a path relative to that drive's current folder.
             if (!string.Equals(Path.GetFileName(chosen), AppDirName, StringComparison.OrdinalIgnoreCase))
                 chosen = Path.Combine(chosen, AppDirName);
             installDir = chosen;
