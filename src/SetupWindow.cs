@@ -371,7 +371,9 @@ namespace CyraTia
                     long total = resp.ContentLength > 0 ? resp.ContentLength : r.Size;
                     byte[] buffer = new byte[1 << 16];
                     long done = 0;
-                    int lastTick = 0;
+                    // Started from the current tick count, not zero: after about 25 days of uptime
+                    // the count is negative and a difference against zero would never pass 80.
+                    int lastTick = Environment.TickCount;
                     int n;
                     while ((n = body.Read(buffer, 0, buffer.Length)) > 0)
                     {
